@@ -220,7 +220,7 @@ namespace CoreUpdater
 
                     // An exception here propagates to Main and stops the remaining plugins; the
                     // archive is deleted only after a successful unpack.
-                    Unzip(d, fi.Name);
+                    Unzip(d + Ds, fi.Name);
 
                     try
                     {

@@ -91,6 +91,23 @@ namespace CoreUpdater.Tests
         }
 
         [Fact]
+        public void Plugins_UnpacksEachZipIntoItsOwnFolder_AndDeletesIt()
+        {
+            var one = Directory.CreateDirectory(Path.Combine(_dir, "Plugins", "one")).FullName;
+            var two = Directory.CreateDirectory(Path.Combine(_dir, "Plugins", "two")).FullName;
+            Zip(Path.Combine(one, "a.zip"), "a.txt", "lib/a2.txt");
+            Zip(Path.Combine(two, "b.zip"), "b.txt");
+
+            Assert.Equal(0, Run("-plugins").ExitCode);
+
+            Assert.True(File.Exists(Path.Combine(one, "a.txt")));
+            Assert.True(File.Exists(Path.Combine(one, "lib", "a2.txt")));
+            Assert.True(File.Exists(Path.Combine(two, "b.txt")));
+            Assert.False(File.Exists(Path.Combine(one, "a.zip")));
+            Assert.False(File.Exists(Path.Combine(two, "b.zip")));
+        }
+
+        [Fact]
         public void Log_WhenUpdateLogCannotBeWritten_LandsInAUniqueFile()
         {
             Directory.CreateDirectory(Path.Combine(_dir, "update_log.txt"));
