@@ -15,6 +15,7 @@ namespace CoreUpdater.Tests
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "coreupdater-" + Guid.NewGuid());
         private readonly string _dir;
+        private bool _agentStarted;
 
         public UpdaterTests()
         {
@@ -24,7 +25,20 @@ namespace CoreUpdater.Tests
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(_dir, file));
         }
 
-        public void Dispose() => Directory.Delete(_root, true);
+        public void Dispose()
+        {
+            // The updater does not wait for the agent that it restarts: let the agent write its
+            // line before the folder is deleted under it.
+            if (_agentStarted) WaitForAgent();
+            Directory.Delete(_root, true);
+        }
+
+        private bool WaitForAgent()
+        {
+            var agentLog = Path.Combine(_dir, "agent.log");
+            for (var i = 0; i < 100 && !File.Exists(agentLog); i++) Thread.Sleep(100);
+            return File.Exists(agentLog);
+        }
 
         private (int ExitCode, string Output) Run(params string[] args)
         {
@@ -32,6 +46,7 @@ namespace CoreUpdater.Tests
             info.ArgumentList.Add("CoreUpdater.dll");
             foreach (var arg in args) info.ArgumentList.Add(arg);
             using var process = Process.Start(info)!;
+            _agentStarted = args.Length > 0;
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return (process.ExitCode, output);
@@ -77,9 +92,7 @@ namespace CoreUpdater.Tests
 
             var lastLine = Log.TrimEnd().Split(Environment.NewLine).Last();
             Assert.Equal("Starting " + _dir + Path.DirectorySeparatorChar + "Agent.dll", lastLine);
-            var agentLog = Path.Combine(_dir, "agent.log");
-            for (var i = 0; i < 100 && !File.Exists(agentLog); i++) Thread.Sleep(100);
-            Assert.True(File.Exists(agentLog));
+            Assert.True(WaitForAgent());
         }
 
         [Fact]
