@@ -173,9 +173,9 @@ namespace CoreUpdater
                     {
                         try
                         {
-                            // Entries with no compressed data, such as folder entries, are skipped
-                            // but still logged as extracted.
-                            if (entry.CompressedLength > 0) entry.ExtractToFile(dest, true);
+                            // Folder entries have no file name and are skipped, but still logged
+                            // as extracted; empty files are written like any other.
+                            if (entry.Name != "") entry.ExtractToFile(dest, true);
                             Log("Message: extracted " + dest);
                             break;
                         }

@@ -80,10 +80,13 @@ namespace CoreUpdater.Tests
             Zip(Path.Combine(_dir, "old.zip"), "old.txt");
             Thread.Sleep(200);
             Zip(Path.Combine(_dir, "new.zip"), "sub/new.txt", "../x.txt");
+            File.WriteAllText(Path.Combine(_dir, "emptied.txt"), "old");
+            using (var zip = ZipFile.Open(Path.Combine(_dir, "new.zip"), ZipArchiveMode.Update)) zip.CreateEntry("emptied.txt");
 
             Assert.Equal(0, Run("-64").ExitCode);
 
             Assert.Equal("content of sub/new.txt", File.ReadAllText(Path.Combine(_dir, "sub", "new.txt")));
+            Assert.Equal("", File.ReadAllText(Path.Combine(_dir, "emptied.txt")));
             Assert.False(File.Exists(Path.Combine(_dir, "new.zip")));
             Assert.True(File.Exists(Path.Combine(_dir, "old.zip")));
             Assert.False(File.Exists(Path.Combine(_dir, "old.txt")));
