@@ -201,11 +201,11 @@ namespace CoreUpdater
             var path = AppPath + "Plugins" + Path.DirectorySeparatorChar;
             Log("Looking in " + path);
 
-            var di = Directory.GetDirectories(path);
+            var directories = Directory.GetDirectories(path);
 
             // Only the direct subfolders of Plugins are searched, and every archive in each one is
             // unpacked into the folder it sits in.
-            foreach (string directory in di)
+            foreach (string directory in directories)
             {
                 Log("Checking: " + directory);
                 var zipFiles = Directory.GetFiles(directory, "*.zip");
